@@ -1,5 +1,6 @@
 // Replacement for iText's kernel, which is not served here: only the members that MiriMex.Common's
 // SecurityService calls, each wrapping the object that PDFsharp read.
+using System.Runtime.CompilerServices;
 using Sharp = PdfSharp.Pdf;
 
 namespace iText.Kernel.Pdf;
@@ -13,14 +14,20 @@ public class PdfObject
 
     internal PdfObject(Sharp.PdfItem item) => _item = item;
 
+    // As in iText, the same object read from the file is handed back as the same instance.
+    private static readonly ConditionalWeakTable<Sharp.PdfItem, PdfObject> Wrapped = new();
+
     internal static PdfObject? Wrap(Sharp.PdfItem? item)
         => (item is Sharp.Advanced.PdfReference reference ? reference.Value : item) switch
         {
             null => null,
-            Sharp.PdfDictionary dictionary => new PdfDictionary(dictionary),
-            Sharp.PdfArray array => new PdfArray(array),
-            Sharp.PdfString text => new PdfString(text),
-            var other => new PdfObject(other),
+            var read => Wrapped.GetValue(read, value => value switch
+            {
+                Sharp.PdfDictionary dictionary => new PdfDictionary(dictionary),
+                Sharp.PdfArray array => new PdfArray(array),
+                Sharp.PdfString text => new PdfString(text),
+                var other => new PdfObject(other),
+            }),
         };
 
     /// <inheritdoc />
@@ -96,7 +103,7 @@ public sealed class PdfName
     /// <summary>The action of an annotation.</summary>
     public static readonly PdfName A = new("/A");
 
-    /// <summary>The additional actions of an annotation or a page.</summary>
+    /// <summary>The additional actions of an annotation, a page or the catalog.</summary>
     public static readonly PdfName AA = new("/AA");
 
     /// <summary>The annotations of a page.</summary>
@@ -104,6 +111,12 @@ public sealed class PdfName
 
     /// <summary>The name dictionary of the catalog, or the names of a name tree.</summary>
     public static readonly PdfName Names = new("/Names");
+
+    /// <summary>The action run when the document is opened.</summary>
+    public static readonly PdfName OpenAction = new("/OpenAction");
+
+    /// <summary>The child nodes of a name tree.</summary>
+    public static readonly PdfName Kids = new("/Kids");
 
     /// <summary>The JavaScript name tree.</summary>
     public static readonly PdfName JavaScript = new("/JavaScript");

@@ -21,6 +21,9 @@ public class SecurityServiceTests
     [InlineData("annotation", "/AA")]
     [InlineData("page", "/AA")]
     [InlineData("catalog", "/Names")]
+    [InlineData("catalog", "/OpenAction")]
+    [InlineData("catalog", "/AA")]
+    [InlineData("name tree", "/Kids")]
     public async Task Rejects_a_pdf_with_a_script_or_action(string place, string key)
     {
         var exception = await Assert.ThrowsAsync<InvalidFileException>(
@@ -45,6 +48,7 @@ public class SecurityServiceTests
     public void Removes_html_from_text()
     {
         Assert.Equal("Contract 2026", SecurityService.RemoveHtmlFromText("<b>Contract</b> <i class=\"x\">2026</i>"));
+        Assert.Equal("Contract 2026", SecurityService.RemoveHtmlFromText("<img\nsrc=x>Contract 2026<img src=x"));
     }
 
     private static FormFile Upload(string fileName, byte[] content)
@@ -77,10 +81,15 @@ public class SecurityServiceTests
         {
             page.Elements[key!] = Dictionary(document, "/O", script);
         }
-        else if (place == "catalog")
+        else if (key is "/OpenAction" or "/AA")
+        {
+            document.Internals.Catalog.Elements[key] = key == "/AA" ? Dictionary(document, "/WC", script) : script;
+        }
+        else if (place is "catalog" or "name tree")
         {
             var names = Dictionary(document, "/Names", new PdfArray(document, new PdfString("alert"), script));
-            document.Internals.Catalog.Elements[key!] = Dictionary(document, "/JavaScript", names);
+            var tree = place == "catalog" ? names : Dictionary(document, key!, new PdfArray(document, names));
+            document.Internals.Catalog.Elements["/Names"] = Dictionary(document, "/JavaScript", tree);
         }
 
         using var stream = new MemoryStream();

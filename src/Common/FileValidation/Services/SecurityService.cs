@@ -19,7 +19,7 @@ namespace MiriMex.Common.FileValidation.Services
         /// <returns>Clean input text</returns>
         public static string RemoveHtmlFromText(string text)
         {
-            return Regex.Replace(text, "<.*?>", string.Empty);
+            return Regex.Replace(text, "<[^>]*>?", string.Empty);
         }
 
         /// <summary>
@@ -199,6 +199,20 @@ namespace MiriMex.Common.FileValidation.Services
             }
 
             PdfDictionary? catalog = pdfDoc.GetCatalog().GetPdfObject();
+
+            foreach (PdfName catalogKey in new[] { PdfName.OpenAction, PdfName.AA })
+            {
+                PdfDictionary? catalogActions = catalog.GetAsDictionary(catalogKey);
+
+                if (catalogActions != null)
+                {
+                    foreach (var key in catalogActions.KeySet())
+                    {
+                        actionsAndScripts.Add($"{key}: {catalogActions.Get(key)}");
+                    }
+                }
+            }
+
             PdfDictionary? jsScripts = catalog.GetAsDictionary(PdfName.Names);
 
             if (jsScripts != null)
@@ -207,19 +221,37 @@ namespace MiriMex.Common.FileValidation.Services
 
                 if (js != null)
                 {
-                    PdfArray? names = js.GetAsArray(PdfName.Names);
+                    var nodes = new Stack<PdfDictionary>([js]);
+                    var visited = new HashSet<PdfDictionary>([js]);
 
-                    if (names != null)
+                    while (nodes.TryPop(out var node))
                     {
-                        for (int i = 0; i < names.Size(); i += 2)
-                        {
-                            string scriptName = names.GetAsString(i)?.ToString() ?? "";
-                            PdfDictionary? script = names.GetAsDictionary(i + 1);
+                        PdfArray? kids = node.GetAsArray(PdfName.Kids);
 
-                            if (script != null)
+                        for (int i = 0; kids != null && i < kids.Size(); i++)
+                        {
+                            PdfDictionary? kid = kids.GetAsDictionary(i);
+
+                            if (kid != null && visited.Add(kid))
                             {
-                                PdfString? scriptCode = script.GetAsString(PdfName.JS);
-                                actionsAndScripts.Add($"JavaScript found: {scriptName} = {scriptCode}");
+                                nodes.Push(kid);
+                            }
+                        }
+
+                        PdfArray? names = node.GetAsArray(PdfName.Names);
+
+                        if (names != null)
+                        {
+                            for (int i = 0; i < names.Size(); i += 2)
+                            {
+                                string scriptName = names.GetAsString(i)?.ToString() ?? "";
+                                PdfDictionary? script = names.GetAsDictionary(i + 1);
+
+                                if (script != null)
+                                {
+                                    PdfString? scriptCode = script.GetAsString(PdfName.JS);
+                                    actionsAndScripts.Add($"JavaScript found: {scriptName} = {scriptCode}");
+                                }
                             }
                         }
                     }
