@@ -49,6 +49,7 @@ public class SecurityServiceTests
     {
         Assert.Equal("Contract 2026", SecurityService.RemoveHtmlFromText("<b>Contract</b> <i class=\"x\">2026</i>"));
         Assert.Equal("Contract 2026", SecurityService.RemoveHtmlFromText("<img\nsrc=x>Contract 2026<img src=x"));
+        Assert.Equal("Price < 5", SecurityService.RemoveHtmlFromText("Price < 5"));
     }
 
     private static FormFile Upload(string fileName, byte[] content)

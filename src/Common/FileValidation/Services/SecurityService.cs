@@ -19,7 +19,7 @@ namespace MiriMex.Common.FileValidation.Services
         /// <returns>Clean input text</returns>
         public static string RemoveHtmlFromText(string text)
         {
-            return Regex.Replace(text, "<[^>]*>?", string.Empty);
+            return Regex.Replace(text, "<(?:[^>]*>|[a-zA-Z/!?][^>]*$)", string.Empty);
         }
 
         /// <summary>
