@@ -213,11 +213,11 @@ namespace MiriMex.Common.FileValidation.Services
                 }
             }
 
-            PdfDictionary? jsScripts = catalog.GetAsDictionary(PdfName.Names);
+            PdfDictionary? nameDictionary = catalog.GetAsDictionary(PdfName.Names);
 
-            if (jsScripts != null)
+            if (nameDictionary != null)
             {
-                PdfDictionary? js = jsScripts.GetAsDictionary(PdfName.JavaScript);
+                PdfDictionary? js = nameDictionary.GetAsDictionary(PdfName.JavaScript);
 
                 if (js != null)
                 {
